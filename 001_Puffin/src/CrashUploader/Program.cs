@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Net.Http;
@@ -117,7 +118,7 @@ namespace CrashUploader
                 headers.ContentType = new MediaTypeHeaderValue("application/x-gzip");
                 content.Add(dumpContent);
 
-                var response = await client.PostAsync("https://crashreports.example/api/uploadMiniDump.php", content);
+                var response = await client.PostAsync(ConfigurationManager.AppSettings["uploadMiniDumpUrl"], content);
                 File.Delete(gzipPath);
             }
         }
