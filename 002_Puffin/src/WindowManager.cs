@@ -435,6 +435,62 @@ namespace Puffin
         }
 
         [ReactMethod]
+        public void setNonClientHitTestArea(int windowId, int key, double x, double y, double width, double height, int hitTestCode, IPromise promise)
+        {
+            Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            {
+                Window window = null;
+                lock (m_lock)
+                {
+                    if (!s_windowHostMap.ContainsKey(windowId))
+                    {
+                        promise.Reject(new Exception("Window not exist"));
+                        return;
+                    }
+
+                    WindowHost host = s_windowHostMap[windowId];
+                    window = host.NativeWindow;
+                }
+
+                if (window is AppWindow)
+                {
+                    AppWindow appWindow = (window as AppWindow);
+                    appWindow.SetNonClientHitTestArea(key, new Rect(x, y, width, height), hitTestCode);
+                }
+
+                promise.Resolve(null);
+            }));
+        }
+
+        [ReactMethod]
+        public void removeNonClientHitTestArea(int windowId, int key, IPromise promise)
+        {
+            Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+            {
+                Window window = null;
+                lock (m_lock)
+                {
+                    if (!s_windowHostMap.ContainsKey(windowId))
+                    {
+                        promise.Reject(new Exception("Window not exist"));
+                        return;
+                    }
+
+                    WindowHost host = s_windowHostMap[windowId];
+                    window = host.NativeWindow;
+                }
+
+                if (window is AppWindow)
+                {
+                    AppWindow appWindow = (window as AppWindow);
+                    appWindow.RemoveNonClientHitTestArea(key);
+                }
+
+                promise.Resolve(null);
+            }));
+        }
+
+        [ReactMethod]
         public void hideWindowTitleButton(int windowId, bool hide, IPromise promise)
         {
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
