@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Net;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Puffin.CS;
 using Xunit;
@@ -37,7 +38,7 @@ namespace Puffin.Tests
         }
 
         [Fact]
-        public void LongFormValueReadsBackUnchanged()
+        public async Task LongFormValueReadsBackUnchanged()
         {
             string value = String.Concat(Enumerable.Repeat("at Puffin.App & x=1 ü中 ", 5000)).Substring(0, 100000);
             var content = new LongFormUrlEncodedContent(new[]
@@ -46,7 +47,7 @@ namespace Puffin.Tests
                 new System.Collections.Generic.KeyValuePair<string, string>("os", "Windows 10"),
             });
 
-            string[] pairs = content.ReadAsStringAsync().Result.Split('&');
+            string[] pairs = (await content.ReadAsStringAsync()).Split('&');
             Assert.Equal("application/x-www-form-urlencoded", content.Headers.ContentType.MediaType);
             Assert.Equal(new[] { "stack=", "os=" }, pairs.Select(pair => pair.Substring(0, pair.IndexOf('=') + 1)));
             Assert.Equal(value, WebUtility.UrlDecode(pairs[0].Substring("stack=".Length)));
