@@ -73,14 +73,13 @@ namespace ReactNative
     {
         public void StartReactApplication(ReactInstanceManager reactInstanceManager, string moduleName, JObject initialProps)
         {
-            reactInstanceManager.AttachRootView(this, moduleName, initialProps);
+            reactInstanceManager.RunApplication(moduleName, initialProps);
         }
     }
 
     public class ReactInstanceManager
     {
         private readonly IReadOnlyList<IReactPackage> _packages;
-        private readonly List<ReactRootView> _attachedRootViews = new List<ReactRootView>();
         private Action _defaultBackButtonHandler;
         private bool _resumed;
 
@@ -115,7 +114,7 @@ namespace ReactNative
             _defaultBackButtonHandler?.Invoke();
         }
 
-        internal void AttachRootView(ReactRootView rootView, string moduleName, JObject initialProps)
+        internal void RunApplication(string moduleName, JObject initialProps)
         {
             if (CurrentReactContext == null)
             {
@@ -133,13 +132,14 @@ namespace ReactNative
                 }
             }
 
-            _attachedRootViews.Add(rootView);
             Console.WriteLine("runApplication {0} {1}", moduleName, initialProps?.ToString(Formatting.None));
         }
 
+        /// <summary>
+        /// Nothing is rendered into a root view here, so there is nothing to take out of it.
+        /// </summary>
         public void DetachRootView(ReactRootView rootView)
         {
-            _attachedRootViews.Remove(rootView);
         }
 
         internal void Destroy()
