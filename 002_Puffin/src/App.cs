@@ -156,11 +156,12 @@ namespace Puffin
             OnCreate(e.Args);
         }
 
-        protected override async void OnExit(ExitEventArgs e)
+        protected override void OnExit(ExitEventArgs e)
         {
-            // Exit order: dispose the page, clear the crash counter, then release the mutex so the
-            // next launch becomes the first instance again.
-            await _reactPage.DisposeAsync();
+            // Exit order: start disposing the page, clear the crash counter, then release the mutex
+            // so the next launch becomes the first instance again. The disposal is not awaited: the
+            // process ends once this returns, so nothing after an await would run.
+            _reactPage.DisposeAsync();
             LaunchCrashChecker.CleanupCrashCounter();
             if (s_instanceMutex != null) {
                 s_instanceMutex.Close();
@@ -586,11 +587,13 @@ namespace Puffin
             bool enabled = false;
             try
             {
-                RegistryKey puffinKey = GetPuffinKey(false);
-                // A missing value reads as 0 and so as false; any failure, including a missing
-                // key, also gives false.
-                object value = puffinKey.GetValue(kPuffinRegistryLaunchDebugValue, 0);
-                enabled = Convert.ToBoolean(value);
+                using (RegistryKey puffinKey = GetPuffinKey(false))
+                {
+                    // A missing value reads as 0 and so as false; any failure, including a missing
+                    // key, also gives false.
+                    object value = puffinKey.GetValue(kPuffinRegistryLaunchDebugValue, 0);
+                    enabled = Convert.ToBoolean(value);
+                }
             }
             catch (Exception)
             {
@@ -608,10 +611,12 @@ namespace Puffin
             // Remember in the user registry that the debug dll loader is enabled
             try
             {
-                RegistryKey puffinKey = GetPuffinKey(true);
-                // A failure to record the flag is ignored; the return value reflects only the
-                // GlobalFlag update below.
-                puffinKey.SetValue(kPuffinRegistryLaunchDebugValue, 1);
+                using (RegistryKey puffinKey = GetPuffinKey(true))
+                {
+                    // A failure to record the flag is ignored; the return value reflects only the
+                    // GlobalFlag update below.
+                    puffinKey.SetValue(kPuffinRegistryLaunchDebugValue, 1);
+                }
             }
             catch (Exception)
             {
@@ -620,18 +625,20 @@ namespace Puffin
             // Set the GlobalFlags value in image file execution options
             try
             {
-                RegistryKey debugKey = GetDebugGlobalFlagsKey(true);
-                // GlobalFlag is kept as a hex string, and a missing or non-string value counts as
-                // 0. Example: "0x00000100" becomes 0x102 and is written back as "0x00000102", so
-                // the other bits are kept.
-                object value = debugKey.GetValue(kDebugGlobalFlagsValue);
-                int flags = 0;
-                if (value is string)
-                    flags = Convert.ToInt32((string)value, 16);
-                flags |= kDebugShowLoaderSnapsFlag;
-                string newVal = "0x" + flags.ToString("X8");
-                debugKey.SetValue(kDebugGlobalFlagsValue, newVal);
-                return true;
+                using (RegistryKey debugKey = GetDebugGlobalFlagsKey(true))
+                {
+                    // GlobalFlag is kept as a hex string, and a missing or non-string value counts
+                    // as 0. Example: "0x00000100" becomes 0x102 and is written back as
+                    // "0x00000102", so the other bits are kept.
+                    object value = debugKey.GetValue(kDebugGlobalFlagsValue);
+                    int flags = 0;
+                    if (value is string)
+                        flags = Convert.ToInt32((string)value, 16);
+                    flags |= kDebugShowLoaderSnapsFlag;
+                    string newVal = "0x" + flags.ToString("X8");
+                    debugKey.SetValue(kDebugGlobalFlagsValue, newVal);
+                    return true;
+                }
             }
             catch (Exception)
             {
@@ -649,10 +656,12 @@ namespace Puffin
             // Forget in the user registry that the debug dll loader is enabled
             try
             {
-                RegistryKey puffinKey = GetPuffinKey(true);
-                // DeleteValue throws when the value is absent; the catch keeps that from stopping
-                // the GlobalFlag update.
-                puffinKey.DeleteValue(kPuffinRegistryLaunchDebugValue);
+                using (RegistryKey puffinKey = GetPuffinKey(true))
+                {
+                    // DeleteValue throws when the value is absent; the catch keeps that from
+                    // stopping the GlobalFlag update.
+                    puffinKey.DeleteValue(kPuffinRegistryLaunchDebugValue);
+                }
             }
             catch (Exception)
             {
@@ -661,25 +670,26 @@ namespace Puffin
             // Clear the loader snaps flag from the GlobalFlags value in image file execution options
             try
             {
-                RegistryKey debugKey = GetDebugGlobalFlagsKey(true);
-
-                object value = debugKey.GetValue(kDebugGlobalFlagsValue);
-                int flags = 0;
-                if (value is string)
-                    flags = Convert.ToInt32((string)value, 16);
-                // Example: "0x00000102" becomes "0x00000100", while "0x00000002" becomes 0, so the
-                // value is deleted rather than left at zero.
-                flags &= ~kDebugShowLoaderSnapsFlag;
-                if (flags != 0)
+                using (RegistryKey debugKey = GetDebugGlobalFlagsKey(true))
                 {
-                    string newVal = "0x" + flags.ToString("X8");
-                    debugKey.SetValue(kDebugGlobalFlagsValue, newVal);
+                    object value = debugKey.GetValue(kDebugGlobalFlagsValue);
+                    int flags = 0;
+                    if (value is string)
+                        flags = Convert.ToInt32((string)value, 16);
+                    // Example: "0x00000102" becomes "0x00000100", while "0x00000002" becomes 0, so
+                    // the value is deleted rather than left at zero.
+                    flags &= ~kDebugShowLoaderSnapsFlag;
+                    if (flags != 0)
+                    {
+                        string newVal = "0x" + flags.ToString("X8");
+                        debugKey.SetValue(kDebugGlobalFlagsValue, newVal);
+                    }
+                    else
+                    {
+                        debugKey.DeleteValue(kDebugGlobalFlagsValue);
+                    }
+                    return true;
                 }
-                else
-                {
-                    debugKey.DeleteValue(kDebugGlobalFlagsValue);
-                }
-                return true;
             }
             catch (Exception)
             {
@@ -755,6 +765,13 @@ namespace Puffin
                     result = wr.ToString();
                 }
             }
+            // Releases the monitor state, so a later BeginDebugOutput can start a new monitor.
+            _debugOutputFile.Dispose();
+            _debugReadyEvent.Dispose();
+            _debugStopEvent.Dispose();
+            _debugDoneEvent.Dispose();
+            _debugProcess.Dispose();
+            _debugProcess = null;
             return result;
         }
 

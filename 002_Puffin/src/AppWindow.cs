@@ -1,7 +1,7 @@
 /*
  * Hosts the app's top-level WPF window and hooks its Win32 message loop to adjust the non-client
  * frame. When CustomTitleBar is on, it zeroes the WindowChrome caption height, and while maximized
- * it trims the client rectangle by a DPI-scaled margin plus room for the taskbar edge.
+ * it trims the client rectangle by a DPI-scaled margin plus room for an auto-hidden taskbar.
  * App-registered hit-test rectangles make areas of the client behave as frame parts. Data sent
  * with WM_COPYDATA is handed to the React "WindowManager" native module to open another window.
  * The hook is attached on Loaded, and the frame is recalculated whenever CustomTitleBar changes
@@ -39,7 +39,7 @@ namespace Puffin
                 {
                     m_customTitleBar = value;
 
-                    // Before the window exists only the field changes; the WM_CREATE path applies
+                    // Before the window exists only the field changes; the Loaded handler applies
                     // it later.
                     if (m_windowCreated)
                         NotifyWindowFrameChange(new WindowInteropHelper(this).Handle);
@@ -53,9 +53,9 @@ namespace Puffin
 
             if (windowChrome != null)
             {
-                // Zero caption height only when custom; otherwise the current height is written
-                // back unchanged.
-                windowChrome.CaptionHeight = m_customTitleBar ? 0 : windowChrome.CaptionHeight;
+                // Zero caption height only when custom; otherwise the system's caption height,
+                // WindowChrome's default, is restored.
+                windowChrome.CaptionHeight = m_customTitleBar ? 0 : SystemParameters.WindowCaptionHeight;
             }
 
             WindowsAPI.RECT rect;
@@ -98,6 +98,10 @@ namespace Puffin
             // Attached on Loaded because the window handle exists by then.
             HwndSource pSrc = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
             pSrc.AddHook(new HwndSourceHook(WndProc));
+            // WM_CREATE has passed before the hook is attached, so a custom title bar set earlier
+            // is applied here.
+            if (m_customTitleBar)
+                NotifyWindowFrameChange(pSrc.Handle);
         }
 
         public enum TaskbarEdge
@@ -106,7 +110,8 @@ namespace Puffin
         }
 
         /// <summary>
-        /// Classifies the taskbar rectangle from SHAppBarMessage and never returns NONE. On a
+        /// Returns NONE when the taskbar does not auto-hide, as the work area already leaves room
+        /// for it; otherwise classifies the taskbar rectangle from SHAppBarMessage. On a
         /// 1920x1080 screen: (0,0,40,1080) gives LEFT, (0,0,1920,40) gives TOP, (0,1040,1920,1080)
         /// gives BOTTOM because top exceeds left, and (1880,0,1920,1080) falls through to RIGHT.
         /// </summary>
@@ -116,6 +121,8 @@ namespace Puffin
             data.cbSize = Marshal.SizeOf(data);
 
             data.hWnd = hwnd;
+            if (((int)WindowsAPI.SHAppBarMessage((int)WindowsAPI.TaskbarMsg.ABM_GETSTATE, ref data) & WindowsAPI.ABS_AUTOHIDE) == 0)
+                return TaskbarEdge.NONE;
             WindowsAPI.SHAppBarMessage((int)WindowsAPI.TaskbarMsg.ABM_GETTASKBARPOS, ref data);
 
             if (data.rc.top == data.rc.left && data.rc.bottom > data.rc.right)
@@ -211,8 +218,8 @@ namespace Puffin
                 WindowsAPI.POINT p;
                 // lParam carries the cursor's screen position: the low word is x and the high word
                 // is y.
-                p.x = (short)((int)lParam & 0xFFFF);
-                p.y = (short)(((int)lParam & 0xFFFF0000) >> 16);
+                p.x = (short)((long)lParam & 0xFFFF);
+                p.y = (short)(((long)lParam & 0xFFFF0000) >> 16);
 
                 WindowsAPI.RECT rcWindow;
                 WindowsAPI.GetWindowRect(hwnd, out rcWindow);

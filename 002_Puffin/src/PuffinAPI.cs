@@ -442,7 +442,7 @@ namespace Puffin
         static extern void _PuffinClientSetOptInImprovePuffin(bool toOptIn);
 
         // create permission enum delegate
-        public delegate void PuffinClientCallbackEnumPermission(int permission, string origin, int status, IntPtr param);
+        public delegate void PuffinClientCallbackEnumPermission(int permission, [MarshalAs(UnmanagedType.LPWStr)]string origin, int status, IntPtr param);
         [DllImport("puffin_api.dll", EntryPoint = "WebAppEnumPermission")]
         static extern void _PuffinClientEnumPermission(int permission, PuffinClientCallbackEnumPermission callback, IntPtr param);
 
@@ -583,7 +583,7 @@ namespace Puffin
         static extern void _PuffinViewSetPage(IntPtr view, IntPtr page);
 
         [DllImport("puffin_api.dll", EntryPoint = "WebViewGetPage")]
-        static extern void _PuffinViewGetPage(IntPtr view);
+        static extern IntPtr _PuffinViewGetPage(IntPtr view);
 
         [DllImport("puffin_api.dll", EntryPoint = "WebViewDelete")]
         static extern void _PuffinViewDelete(IntPtr view);
@@ -901,10 +901,10 @@ namespace Puffin
             _PuffinViewSetPage(view, page);
         }
 
-        public static void PuffinViewGetPage(IntPtr view)
+        public static IntPtr PuffinViewGetPage(IntPtr view)
         {
             CheckDLL();
-            _PuffinViewGetPage(view);
+            return _PuffinViewGetPage(view);
         }
 
         public static void PuffinViewDelete(IntPtr view)

@@ -554,7 +554,7 @@ namespace Puffin
             AskSavePasswordDialogResultType r;
             if (!Enum.TryParse(result, out r))
                 r = AskSavePasswordDialogResultType.NotSave;
-            IntPtr h = new IntPtr(Convert.ToInt32(handleId));
+            IntPtr h = new IntPtr(Convert.ToInt64(handleId));
             PuffinAPI.PuffinPageRespondAskSavePasswordDialog(FromPageId(pageId), h, (int)r);
         }
 
@@ -1055,12 +1055,12 @@ namespace Puffin
 
         static string ToPageId(IntPtr handle)
         {
-            return Convert.ToString(handle.ToInt32());
+            return Convert.ToString(handle.ToInt64());
         }
 
         static IntPtr FromPageId(string id)
         {
-            return new IntPtr(Convert.ToInt32(id));
+            return new IntPtr(Convert.ToInt64(id));
         }
 
         static void OnPuffinPageCreate(IntPtr page, IntPtr createParams)
@@ -1199,7 +1199,7 @@ namespace Puffin
         static void OnPuffinPageShowAskSavePasswordDialog(IntPtr page, IntPtr handle)
         {
             var arg = new JObject();
-            string h = Convert.ToString(handle.ToInt32());
+            string h = Convert.ToString(handle.ToInt64());
             arg["pageId"] = ToPageId(page);
             arg["handleId"] = h;
             SendEvent("onPageShowAskSavePasswordDialog", arg);

@@ -479,6 +479,9 @@ namespace Puffin
 
         private void ClosePopupWindow(JObject result = null)
         {
+            // 关闭会触发失去焦点的事件，先退订，以免再关闭一次
+            m_window.Deactivated -= PopupView_Deactivated;
+
             // 需要抛放事件
 
             WindowHostEnd?.Invoke(this, new WindowHostEventArgs(m_windowId, m_isPopup, null, result));

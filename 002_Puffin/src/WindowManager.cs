@@ -12,7 +12,7 @@ namespace Puffin
     public class WindowManager : ReactContextNativeModuleBase
     {
         public const string ModuleName = "WindowManager";
-        private readonly object m_lock = new object();
+        private static readonly object m_lock = new object();
         private int m_activatedWindowId = -1;
         private static readonly Dictionary<int, WindowHost> s_windowHostMap = new Dictionary<int, WindowHost>();
         private static int s_lastWindowId = 0;

@@ -50,20 +50,22 @@ namespace Puffin.CS
             {
                 // A missing key or value returns the empty string, never null.
                 string id = String.Empty;
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\ZenraTro\\Puffin");
-                if (rk == null)
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\ZenraTro\\Puffin"))
                 {
+                    if (rk == null)
+                    {
+                        return id;
+                    }
+
+                    object res = rk.GetValue("deviceId");
+                    if (res == null)
+                    {
+                        return id;
+                    }
+
+                    id = res.ToString();
                     return id;
                 }
-
-                object res = rk.GetValue("deviceId");
-                if (res == null)
-                {
-                    return id;
-                }
-
-                id = res.ToString();
-                return id;
             }
         }
 
@@ -75,24 +77,26 @@ namespace Puffin.CS
         public static bool IsOptInImprovePuffin {
             get
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\ZenraTro\\Puffin");
-                if (rk == null)
+                using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("Software\\ZenraTro\\Puffin"))
                 {
-                    return true;
-                }
-
-                try
-                {
-                    RegistryValueKind kind = rk.GetValueKind("isOptInImprovePuffin");
-                    if (kind != RegistryValueKind.DWord)
+                    if (rk == null)
                     {
                         return true;
                     }
-                    return Convert.ToBoolean(rk.GetValue("isOptInImprovePuffin"));
-                }
-                catch (Exception)
-                {
-                    return true;
+
+                    try
+                    {
+                        RegistryValueKind kind = rk.GetValueKind("isOptInImprovePuffin");
+                        if (kind != RegistryValueKind.DWord)
+                        {
+                            return true;
+                        }
+                        return Convert.ToBoolean(rk.GetValue("isOptInImprovePuffin"));
+                    }
+                    catch (Exception)
+                    {
+                        return true;
+                    }
                 }
             }
         }

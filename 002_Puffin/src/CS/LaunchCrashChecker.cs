@@ -115,12 +115,15 @@ namespace Puffin.CS
         private void DoLaunchCrashActions()
         {
             // The flag stops a second count when both the hang check and a nonzero exit fire in
-            // the same run.
-            if (!m_didLaunchCrashActions)
+            // the same run; the lock keeps the two threads from both passing it.
+            lock (m_lock)
             {
-                IncreaseCrashCounter();
+                if (!m_didLaunchCrashActions)
+                {
+                    IncreaseCrashCounter();
 
-                m_didLaunchCrashActions = true;
+                    m_didLaunchCrashActions = true;
+                }
             }
         }
 
@@ -148,5 +151,6 @@ namespace Puffin.CS
         }
 
         private Boolean m_didLaunchCrashActions = false;
+        private readonly object m_lock = new object();
     }
 }
