@@ -34,17 +34,19 @@ namespace Puffin.CS
         {
             get
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\ZenraTro\\Puffin");
-                if (key == null)
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\ZenraTro\\Puffin"))
                 {
-                    return "";
+                    if (key == null)
+                    {
+                        return "";
+                    }
+                    var retDeviceId = key.GetValue("deviceId");
+                    if(retDeviceId == null)
+                    {
+                        return "";
+                    }
+                    return retDeviceId.ToString();
                 }
-                var retDeviceId = key.GetValue("deviceId");
-                if(retDeviceId == null)
-                {
-                    return "";
-                }
-                return retDeviceId.ToString();
             }
         }
 
@@ -52,22 +54,24 @@ namespace Puffin.CS
         {
             get
             {
-                RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\ZenraTro\\Puffin");
-                if (key == null)
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\ZenraTro\\Puffin"))
                 {
-                    return true;
-                }
-                try
-                {
-                    if (key.GetValueKind("isOptInImprovePuffin") != RegistryValueKind.DWord)
+                    if (key == null)
                     {
                         return true;
                     }
-                    return Convert.ToBoolean(key.GetValue("isOptInImprovePuffin"));
-                }
-                catch (Exception)
-                {
-                    return true;
+                    try
+                    {
+                        if (key.GetValueKind("isOptInImprovePuffin") != RegistryValueKind.DWord)
+                        {
+                            return true;
+                        }
+                        return Convert.ToBoolean(key.GetValue("isOptInImprovePuffin"));
+                    }
+                    catch (Exception)
+                    {
+                        return true;
+                    }
                 }
             }
         }

@@ -17,6 +17,7 @@ namespace Puffin.CS
     internal sealed class LaunchCrashChecker
     {
         private bool m_didLaunchCrashActions;
+        private readonly object m_lock = new object();
 
         public static bool HasLaunchCrash
         {
@@ -105,10 +106,13 @@ namespace Puffin.CS
         }
         private void DoLaunchCrashActions()
         {
-            if (!m_didLaunchCrashActions)
+            lock (m_lock)
             {
-                IncreaseCrashCounter();
-                m_didLaunchCrashActions = true;
+                if (!m_didLaunchCrashActions)
+                {
+                    IncreaseCrashCounter();
+                    m_didLaunchCrashActions = true;
+                }
             }
         }
         private void IncreaseCrashCounter()
