@@ -43,7 +43,7 @@ namespace Puffin
 #region Puffin Launch Alias
 
         private const string kArgIncognito = "--cm-incognito";
-        private const string kArgRestToFactory = "--resetToFactory";
+        private const string kArgResetToFactory = "--resetToFactory";
         private const string kArgDevMode = "--devMode";
         private const string kArgHideIcons = "--hide-icons";
         private const string kArgShowIcons = "--show-icons";
@@ -80,11 +80,6 @@ namespace Puffin
         EventWaitHandle _debugStopEvent;
         EventWaitHandle _debugDoneEvent;
 
-#endregion
-
-
-#region Debug Dll Loader
-
         /// <summary>
         /// Size in bytes of the shared output buffer (1 MiB); EndDebugOutput reads at most this
         /// much.
@@ -106,14 +101,14 @@ namespace Puffin
             // against the executable's folder rather than the folder the launch came from.
             Directory.SetCurrentDirectory(System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location));
 
-            string s_productName = ((AssemblyTitleAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute), false)).Title;
+            string productName = ((AssemblyTitleAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute), false)).Title;
 
             bool improvePuffinStatus = AppCommonDefines.IsOptInImprovePuffin;
 
             // The uploader starts only when the assembly title matches the expected product name,
             // the user has opted in and the executable exists; its only argument is this process's
             // id.
-            if (s_productName.Equals("Puffin") && improvePuffinStatus && File.Exists("CrashUploader.exe"))
+            if (productName.Equals("Puffin") && improvePuffinStatus && File.Exists("CrashUploader.exe"))
             {
                 ProcessStartInfo start = new ProcessStartInfo();
                 start.CreateNoWindow = true;
@@ -134,7 +129,7 @@ namespace Puffin
             // Prepend the cef folder to PATH environment variable to ensure the one under cef/
             // is used.
             string origPath = (System.Environment.GetEnvironmentVariable("PATH") ?? string.Empty);
-            string newPath = cefLibraryFolder.ToString();
+            string newPath = cefLibraryFolder;
             if(!string.IsNullOrEmpty(origPath))
             {
                 // Example: PATH "A;B" becomes "<base>\cef;A;B"; an empty or missing PATH becomes
@@ -311,8 +306,8 @@ namespace Puffin
             // Named after the assembly GUID in the Local namespace, which is per logon session, so
             // instances in other sessions do not collide; e.g. GUID 1234 gives "Local\{1234}". The
             // mutex is never acquired; only its existence matters.
-            string s_guid = ((GuidAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(GuidAttribute), false)).Value.ToString();
-            string mutex_name = String.Format("Local\\{{{0}}}", s_guid);
+            string guid = ((GuidAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(GuidAttribute), false)).Value;
+            string mutex_name = String.Format("Local\\{{{0}}}", guid);
             bool mutex_created = false;
             s_instanceMutex = new Mutex(false, mutex_name, out mutex_created);
             // createdNew comes back false when another process already holds this mutex open,
@@ -368,7 +363,7 @@ namespace Puffin
                     // argument, the loop simply ends.
                     ++i;
                 }
-                else if (arg == kArgRestToFactory)
+                else if (arg == kArgResetToFactory)
                 {
                     props["resetToFactory"] = true;
                 }
@@ -390,7 +385,7 @@ namespace Puffin
                     {
                         Process.Start(filePath);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                     Application.Current.Shutdown();
@@ -459,8 +454,8 @@ namespace Puffin
         {            
             // Reports only under the same conditions the constructor uses for the uploader: a
             // matching title and the user's opt-in.
-            string s_productName = ((AssemblyTitleAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute), false)).Title;
-            if(s_productName.Equals("Puffin") == false ){ return ;}
+            string productName = ((AssemblyTitleAttribute)Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute), false)).Title;
+            if(productName.Equals("Puffin") == false ){ return ;}
             
             bool improvePuffinStatus = AppCommonDefines.IsOptInImprovePuffin;
             if (!improvePuffinStatus) { return; }
