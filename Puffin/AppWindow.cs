@@ -25,8 +25,8 @@ namespace Puffin
         public AppWindow()
         {
             // Minimum size is in WPF device-independent units, not raw pixels.
-            this.MinWidth = 436;
-            this.MinHeight = 82;
+            this.MinWidth = CS.AppCommonDefines.kAppWindowMinWidth;
+            this.MinHeight = CS.AppCommonDefines.kAppWindowMinHeight;
             this.Loaded += AppWindow_Loaded;
         }
 
@@ -62,17 +62,17 @@ namespace Puffin
             WindowsAPI.GetWindowRect(hwnd, out rect);
             // Same position and size, so only FRAMECHANGED has effect: it makes Windows send
             // WM_NCCALCSIZE again, which lets the maximized trimming in WndProc take effect.
-            WindowsAPI.SetWindowPos(hwnd, IntPtr.Zero, rect.left, rect.top, rect.right - rect.left, rect.bottom - rect.top, (uint)(SWP.FRAMECHANGED));
+            WindowsAPI.SetWindowPos(hwnd, IntPtr.Zero, rect.left, rect.top, rect.right - rect.left, rect.bottom - rect.top, (uint)SWP.FRAMECHANGED);
         }
 
         private struct NonClientHitTestArea
         {
             public Rect rect;
-            public int hitTesCode;
+            public int hitTestCode;
             public NonClientHitTestArea(Rect r, int code)
             {
                 rect = r;
-                hitTesCode = code;
+                hitTestCode = code;
             }
 
         }
@@ -185,7 +185,7 @@ namespace Puffin
             {
                 const int borderWidth = 3;
                 // At scale 1.5 this is 9 pixels off each side.
-                int offset = (int)((double)6 * scaleX);
+                int offset = (int)(6 * scaleX);
 
                 // Resize WM_NCCALCSIZE window clip rectangle
                 WindowsAPI.NCCALCSIZE_PARAMS ncc_params = (WindowsAPI.NCCALCSIZE_PARAMS)Marshal.PtrToStructure(lParam, typeof(WindowsAPI.NCCALCSIZE_PARAMS));
@@ -199,10 +199,10 @@ namespace Puffin
                 switch (GetAutoHideTaskbarEdge(hwnd))
                 {
                     // The extra margin is truncated: 3 × 1.5 = 4.5 becomes 4 pixels.
-                    case TaskbarEdge.LEFT: ncc_params.rgrc[0].left += (int)((double)borderWidth * scaleX); break;
-                    case TaskbarEdge.RIGHT: ncc_params.rgrc[0].right -= (int)((double)borderWidth * scaleX); break;
-                    case TaskbarEdge.TOP: ncc_params.rgrc[0].top += (int)((double)borderWidth * scaleX); break;
-                    case TaskbarEdge.BOTTOM: ncc_params.rgrc[0].bottom -= (int)((double)borderWidth * scaleX); break;
+                    case TaskbarEdge.LEFT: ncc_params.rgrc[0].left += (int)(borderWidth * scaleX); break;
+                    case TaskbarEdge.RIGHT: ncc_params.rgrc[0].right -= (int)(borderWidth * scaleX); break;
+                    case TaskbarEdge.TOP: ncc_params.rgrc[0].top += (int)(borderWidth * scaleX); break;
+                    case TaskbarEdge.BOTTOM: ncc_params.rgrc[0].bottom -= (int)(borderWidth * scaleX); break;
                 }
 
                 // Write back to lParam
@@ -233,7 +233,7 @@ namespace Puffin
 
                 // Makes the cursor client-relative and converts it to device-independent units: x
                 // 400 with client left 100 at scale 1.5 gives 200.
-                Point mousePos = new Point(((double)p.x - (double)rcClient.left) / scaleX, ((double)p.y - (double)rcClient.top) / scaleY);
+                Point mousePos = new Point((p.x - rcClient.left) / scaleX, (p.y - rcClient.top) / scaleY);
                 foreach (var hitTestArea in m_ncHitTestArea)
                 {
                     if (hitTestArea.Value.rect.Contains(mousePos))
@@ -242,15 +242,15 @@ namespace Puffin
                         // The first matching area in the dictionary's enumeration wins, and its
                         // code becomes the hit-test result; with no match the message stays
                         // unhandled for default processing.
-                        return new IntPtr(hitTestArea.Value.hitTesCode);
+                        return new IntPtr(hitTestArea.Value.hitTestCode);
                     }
                 }
             }
             else if ((WM)msg == WM.COPYDATA)
             {
                 WindowsAPI.COPYDATASTRUCT copyData = (WindowsAPI.COPYDATASTRUCT)Marshal.PtrToStructure(lParam, typeof(WindowsAPI.COPYDATASTRUCT));
-                // Only copy-data tagged 1 is acted on; other tags fall through untouched.
-                if ((int)copyData.tag == 1)
+                // Only copy-data tagged REACT_PROPS is acted on; other tags fall through untouched.
+                if ((int)copyData.tag == (int)CS.AppCommonDefines.COPYDATASTRUCT_TAG.REACT_PROPS)
                 {
                     JObject jsonObject;
                     CS.ReactPropsMarshaller.UnpackCopyDataStruct(ref copyData, out jsonObject);
@@ -272,7 +272,7 @@ namespace Puffin
                                         var windowManager = m as WindowManager;
                                         // Every module named "WindowManager" receives the call,
                                         // with the unpacked JSON as the new window's data.
-                                        windowManager.createWindow("Puffin Browser", 0, 0, 0, 0, "MainWindow", jsonObject, 0x4);
+                                        windowManager.createWindow("Puffin Browser", 0, 0, 0, 0, "MainWindow", jsonObject, (int)WindowHost.CreateFlags.HideWindow);
                                     }
                                 }
                             }
