@@ -12,7 +12,7 @@ namespace Puffin
     public class WindowManager : ReactContextNativeModuleBase
     {
         public const string ModuleName = "WindowManager";
-        private static readonly object m_lock = new object();
+        private static readonly object s_lock = new object();
         private int m_activatedWindowId = -1;
         private static readonly Dictionary<int, WindowHost> s_windowHostMap = new Dictionary<int, WindowHost>();
         private static int s_lastWindowId = 0;
@@ -54,7 +54,6 @@ namespace Puffin
         private void WindowStateChanged(Object sender, WindowHostEventArgs e)
         {
             WindowHost host = sender as WindowHost;
-            int id = e.WindowId;
             var eventArgs = new JObject
             {
                 {"windowId", e.WindowId},
@@ -86,7 +85,6 @@ namespace Puffin
         {
             WindowHost host = sender as WindowHost;
             Window window = host.NativeWindow;
-            int id = e.WindowId;
             var eventArgs = new JObject
             {
                 {"windowId", e.WindowId},
@@ -106,7 +104,7 @@ namespace Puffin
         private void WindowHostEnd(Object sender, WindowHostEventArgs e)
         {
             DetachWindowHostDelegates(sender as WindowHost);
-            lock (m_lock)
+            lock (s_lock)
             {
                 s_windowHostMap.Remove(e.WindowId);
                 
@@ -187,7 +185,7 @@ namespace Puffin
         {
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -209,7 +207,7 @@ namespace Puffin
             {
 
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -248,7 +246,7 @@ namespace Puffin
             {
 
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -276,7 +274,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -301,7 +299,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -323,7 +321,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -345,7 +343,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -367,7 +365,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -389,7 +387,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -412,7 +410,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -440,7 +438,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -468,7 +466,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -496,7 +494,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -532,7 +530,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -627,7 +625,7 @@ namespace Puffin
         {
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
-                lock (m_lock)
+                lock (s_lock)
                 {
                     int windowId = s_lastWindowId++;
                     JObject new_props = addInitPropsWithWindowId(initProps, windowId);
@@ -649,7 +647,7 @@ namespace Puffin
         {
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
-                lock (m_lock)
+                lock (s_lock)
                 {
                     int windowId = s_lastWindowId++;
                     JObject new_props = addInitPropsWithWindowId(initProps, windowId);
@@ -661,11 +659,11 @@ namespace Puffin
 
                     EventHandler<WindowHostEventArgs> eventHandler = null;
 
-                    eventHandler = (EventHandler<WindowHostEventArgs>) ((object sender, WindowHostEventArgs args) =>
+                    eventHandler = (object sender, WindowHostEventArgs args) =>
                     {
                         promise.Resolve(null);
                         window.WindowHostEnd -= eventHandler;
-                    });
+                    };
                     window.WindowHostEnd += eventHandler;
 
                     s_windowHostMap[windowId] = window;
@@ -679,7 +677,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (s_windowHostMap.ContainsKey(windowId))
                     {
@@ -698,7 +696,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -720,7 +718,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -745,7 +743,7 @@ namespace Puffin
         {
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
-                lock(m_lock)
+                lock(s_lock)
                 {
                     Window parent = null;
                     try
@@ -774,11 +772,11 @@ namespace Puffin
 
                     EventHandler<WindowHostEventArgs> eventHandler = null;
 
-                    eventHandler = (EventHandler<WindowHostEventArgs>)((object sender, WindowHostEventArgs args) =>
+                    eventHandler = (object sender, WindowHostEventArgs args) =>
                     {
                         promise.Resolve(args.EndResult);
                         window.WindowHostEnd -= eventHandler;
-                    });
+                    };
                     window.WindowHostEnd += eventHandler;
 
                     s_windowHostMap[windowId] = window;
@@ -793,7 +791,7 @@ namespace Puffin
         {
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
-                lock(m_lock)
+                lock(s_lock)
                 {
                     Window parent = null;
                     try
@@ -822,11 +820,11 @@ namespace Puffin
 
                     EventHandler<WindowHostEventArgs> eventHandler = null;
 
-                    eventHandler = (EventHandler<WindowHostEventArgs>)((object sender, WindowHostEventArgs args) =>
+                    eventHandler = (object sender, WindowHostEventArgs args) =>
                     {
                         promise.Resolve(args.EndResult);
                         window.WindowHostEnd -= eventHandler;
-                    });
+                    };
                     window.WindowHostEnd += eventHandler;
 
                     s_windowHostMap[windowId] = window;
@@ -839,7 +837,7 @@ namespace Puffin
         {
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
-                lock (m_lock)
+                lock (s_lock)
                 {
                     WindowHost host;
                     s_windowHostMap.TryGetValue(windowId, out host);
@@ -853,7 +851,7 @@ namespace Puffin
         {
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
-                lock (m_lock)
+                lock (s_lock)
                 {
                     try
                     {
@@ -873,7 +871,7 @@ namespace Puffin
         {
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (s_windowHostMap.Count == 0)
                     {
@@ -891,7 +889,7 @@ namespace Puffin
         [ReactMethod]
         public void getWindowCount(IPromise promise)
         {
-            lock (m_lock)
+            lock (s_lock)
             {
                 promise.Resolve(s_windowHostMap.Count);
             }
@@ -913,7 +911,7 @@ namespace Puffin
             Application.Current.Dispatcher.BeginInvoke((Action)(() =>
             {
                 Window window = null;
-                lock (m_lock)
+                lock (s_lock)
                 {
                     if (!s_windowHostMap.ContainsKey(windowId))
                     {
@@ -926,15 +924,15 @@ namespace Puffin
                 }
 
                 IntPtr hwnd = new WindowInteropHelper(window).Handle;
-                IntPtr foregroud_hwnd = WindowsAPI.GetForegroundWindow();
-                promise.Resolve(hwnd == foregroud_hwnd);
+                IntPtr foreground_hwnd = WindowsAPI.GetForegroundWindow();
+                promise.Resolve(hwnd == foreground_hwnd);
             }));
         }
 
         [ReactMethod]
         public void getAnyWindowId(string componentName, int firstTryWindowId, IPromise promise)
         {
-            lock (m_lock)
+            lock (s_lock)
             {
                 int windowId = -1;
 
