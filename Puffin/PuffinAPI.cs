@@ -214,7 +214,7 @@ namespace Puffin
 
         public delegate void PuffinPageCallbackOnNotifyUploadSuccess(IntPtr page);
 
-        public delegate void PuffinPageCallbackOnNotifyUploadFailure(IntPtr page, [MarshalAs(UnmanagedType.LPWStr)]string fileName, int handle, [MarshalAs(UnmanagedType.LPWStr)]string message);
+        public delegate void PuffinPageCallbackOnNotifyUploadFailure(IntPtr page, [MarshalAs(UnmanagedType.LPWStr)]string fileName, int reason, [MarshalAs(UnmanagedType.LPWStr)]string message);
 
         public delegate void PuffinPageCallbackOnNotifyUploadProgress(IntPtr page, [MarshalAs(UnmanagedType.LPWStr)]string fileName, ulong fileSize, ulong uploadedBytes, int progress, int numCompletedFiles, int numFilesInQueue);
 
@@ -720,7 +720,7 @@ namespace Puffin
             _PuffinClientQueryFavicon(userData, webURL, faviconURL, pFnReadyCallback);
         }
 
-        public static void PuffinClienImportBookmarkHtmlFile(string filePath)
+        public static void PuffinClientImportBookmarkHtmlFile(string filePath)
         {
             CheckDLL();
             _PuffinClientImportBookmarkHtmlFile(filePath);

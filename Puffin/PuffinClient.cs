@@ -802,7 +802,7 @@ namespace Puffin
                     dialog.FilterIndex = 0;
                     if (dialog.ShowDialog() == DialogResult.OK)
                     {
-                        PuffinAPI.PuffinClienImportBookmarkHtmlFile(dialog.FileName);
+                        PuffinAPI.PuffinClientImportBookmarkHtmlFile(dialog.FileName);
                     }
                 }
                 catch (Exception)
@@ -1333,7 +1333,7 @@ namespace Puffin
         }
         
         static void OnPuffinPageAutofillPopup(
-            IntPtr pageId,
+            IntPtr page,
             float x,
             float y,
             float w,
@@ -1343,7 +1343,7 @@ namespace Puffin
             PuffinAPI.PuffinPageAutofillItem[] items)
         {
             var arg = new JObject();
-            arg.Add("pageId", ToPageId(pageId));
+            arg.Add("pageId", ToPageId(page));
             arg.Add("x", x);
             arg.Add("y", y);
             arg.Add("w", w);
