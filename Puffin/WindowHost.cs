@@ -140,7 +140,7 @@ namespace Puffin
             {
                 Owner = null,
                 Title = title,
-                ShowActivated = isHideWindow ? false : true,
+                ShowActivated = !isHideWindow,
                 ShowInTaskbar = true,
                 WindowStyle = isHideWindow ? WindowStyle.None : WindowStyle.SingleBorderWindow,
                 CustomTitleBar = isCustomTitleBar
@@ -270,9 +270,9 @@ namespace Puffin
             if (m_keyDownFilter != null)
             {
                 var modifier = e.KeyboardDevice.Modifiers;
-                bool isCtrlKeyPressed = ((int)modifier & (int)ModifierKeys.Control) == (int)ModifierKeys.Control;
-                bool isAltKeyPressed = ((int)modifier & (int)ModifierKeys.Alt) == (int)ModifierKeys.Alt;
-                bool isShiftKeyPressed = ((int)modifier & (int)ModifierKeys.Shift) == (int)ModifierKeys.Shift;
+                bool isCtrlKeyPressed = (modifier & ModifierKeys.Control) == ModifierKeys.Control;
+                bool isAltKeyPressed = (modifier & ModifierKeys.Alt) == ModifierKeys.Alt;
+                bool isShiftKeyPressed = (modifier & ModifierKeys.Shift) == ModifierKeys.Shift;
                 var key = e.Key == Key.System ? e.SystemKey : e.Key;
                 int virtualKey = KeyInterop.VirtualKeyFromKey(key);
 
