@@ -37,8 +37,8 @@ namespace CrashUploader
             fromDate = getFromDate();
             setCheckDate();
 
-            int lastLaunchTime = Convert.ToInt32(args[0]);
-            Task launchCheckerTask = new LaunchCrashChecker().StartToCheck(lastLaunchTime);
+            int puffinPid = Convert.ToInt32(args[0]);
+            Task launchCheckerTask = new LaunchCrashChecker().StartToCheck(puffinPid);
             Task dumpUploaderTask = handleMiniDumps();
             Task.Run(async () => {
                 try
@@ -118,7 +118,7 @@ namespace CrashUploader
                 headers.ContentType = new MediaTypeHeaderValue("application/x-gzip");
                 content.Add(dumpContent);
 
-                var response = await client.PostAsync(ConfigurationManager.AppSettings["uploadMiniDumpUrl"], content);
+                await client.PostAsync(ConfigurationManager.AppSettings["uploadMiniDumpUrl"], content);
                 File.Delete(gzipPath);
             }
         }
