@@ -489,12 +489,12 @@ namespace Puffin
             }
 
             StackTrace stackTrace = new StackTrace(exception);
-            var framesVariable = new List<int>();
+            var frameOffsets = new List<int>();
             // Collects the IL offset of each frame; they are joined with commas in the offsets
             // field.
             foreach (StackFrame frame in stackTrace.GetFrames())
             {
-                framesVariable.Add(frame.GetILOffset());
+                frameOffsets.Add(frame.GetILOffset());
             }
 
             values.Add(new KeyValuePair<string, string>("version",version));
@@ -503,7 +503,7 @@ namespace Puffin
             values.Add(new KeyValuePair<string, string>("time",timeValue.ToString())); 
             values.Add(new KeyValuePair<string, string>("message",exception.Message));
             values.Add(new KeyValuePair<string, string>("stack",exception.StackTrace));
-            values.Add(new KeyValuePair<string, string>("offsets",String.Join(",", framesVariable)));
+            values.Add(new KeyValuePair<string, string>("offsets",String.Join(",", frameOffsets)));
             values.Add(new KeyValuePair<string, string>("key",keyValue.ToString()));
             if(specificInformation.Length > 0){ values.Add(new KeyValuePair<string, string>("desc",specificInformation));}
 
